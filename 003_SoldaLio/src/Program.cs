@@ -38,14 +38,14 @@ class Program
             // A PID of 0 skips the wait. An ArgumentException from GetProcessById means the
             // process has already exited, and is treated as closed.
             if(values.TryGetValue("pid",out var pidText)){ if(!int.TryParse(pidText,out var pid)||pid<0||pid==Environment.ProcessId) throw new ArgumentException("PID de Play inválido."); if(pid>0) try{using var parent=Process.GetProcessById(pid);if(!parent.HasExited){if(!string.Equals(parent.MainModule?.FileName,target,StringComparison.OrdinalIgnoreCase)) throw new IOException("El PID no corresponde al Play de esta instalación."); Log("Waiting for parent Play to close."); if(!parent.WaitForExit(60000)) throw new IOException("Play no se cerró. No se reemplazó ningún archivo.");}}catch(ArgumentException){Log("Parent already closed.");} }
-            if(values.ContainsKey("recover")){ await transaction.RecoverExclusivelyAsync(); Log("Recovery completed; no automatic restart."); return; }
+            if(values.ContainsKey("recover")){ await transaction.RecoverExclusivelyAsync(CancellationToken.None); Log("Recovery completed; no automatic restart."); return; }
             string envelope;
             if(values.TryGetValue("manifest",out var manifestPath)){manifestPath=Path.GetFullPath(manifestPath);if(!string.Equals(manifestPath,Path.Combine(root,".patch","self-update-manifest.json"),StringComparison.OrdinalIgnoreCase))throw new IOException("Manifest fuera del staging de actualización.");SelfUpdateTransaction.EnsureSafePath(manifestPath);if(new FileInfo(manifestPath).Length>2*1024*1024)throw new IOException("Manifest excesivo.");envelope=await File.ReadAllTextAsync(manifestPath);}
-            else {using var http=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=Timeout.InfiniteTimeSpan};envelope=await SoldaLio.Runtime.LegacyManifestDownload.FetchAsync(http,Log);}
+            else {using var http=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=Timeout.InfiniteTimeSpan};envelope=await SoldaLio.Runtime.LegacyManifestDownload.FetchAsync(http,Log,CancellationToken.None);}
             // Restart defaults to true. Any value other than true or false makes bool.Parse throw,
             // which aborts the update.
             var restart=!values.TryGetValue("restart",out var restartText)||bool.Parse(restartText);
-            await transaction.ApplyAsync(source,envelope,restart?StartConfirmedAsync:default);
+            await transaction.ApplyAsync(source,envelope,restart?StartConfirmedAsync:default,CancellationToken.None);
             Log("Updater finished.");
             async Task<bool> StartConfirmedAsync(SelfUpdateRecord record)
             {

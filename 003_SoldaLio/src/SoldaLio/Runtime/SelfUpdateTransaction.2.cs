@@ -582,7 +582,7 @@ public static class LegacyManifestDownload
         using var manifestResponse = await ApiJsonClient.SendAsync(http, () =>
                 new HttpRequestMessage(HttpMethod.Get,
                     "https://launcher.example/api/launcher/manifest.php"), "Manifest de actualización",
-                maxBytes: 1048576, cancellation, readBody: true, progress: new RetryNotice(log))
+                limit: 1048576, cancellation, retryGet: true, waiting: new RetryNotice(log))
             .ConfigureAwait(false);
         var body = manifestResponse.Text;
         ManifestSignature.Verify(body);

@@ -8,6 +8,13 @@ namespace SoldaLio.Launcher.Services;
 
 public sealed class LauncherHttpException : InvalidOperationException
 {
+    public LauncherHttpException(string phase, string kind, int? statusCode = null)
+        : base(statusCode is null ? $"{phase}: {kind}." : $"{phase}: {kind} (HTTP {statusCode}).")
+    {
+        Kind = kind;
+        StatusCode = statusCode;
+    }
+
     public string Kind { get; }
     public int? StatusCode { get; }
 }
