@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using SoldaLio.Launcher.Services;
 using SoldaLio.Runtime;
 
@@ -7,23 +6,11 @@ namespace Updater.Tests;
 
 public sealed class LegacyManifestDownloadTests
 {
-    /// <summary>Answers every request with what the test's function gives, counting the calls.</summary>
-    private sealed class Handler(Func<int, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public int Calls;
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(answer(++Calls));
-    }
-
-    private static HttpResponseMessage Answer(HttpStatusCode status, string body) =>
-        new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-
     [Fact]
     public async Task AnEnvelopeWhoseSignatureFailsIsRefusedAfterRetriedFetches()
     {
-        var envelope = $$"""{"algorithm":"Ed25519","payloadBase64":"{{Convert.ToBase64String("{\"launcher\":{}}"u8)}}","signature":"{{Convert.ToBase64String(new byte[64])}}"}""";
-        var handler = new Handler(call => call < 3 ? Answer(HttpStatusCode.ServiceUnavailable, "busy") : Answer(HttpStatusCode.OK, envelope));
+        var envelope = Envelopes.Unverifiable("{\"launcher\":{}}");
+        var handler = new AnswerHandler(call => call < 3 ? AnswerHandler.Json(HttpStatusCode.ServiceUnavailable, "busy") : AnswerHandler.Json(HttpStatusCode.OK, envelope));
         var log = new List<string>();
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
@@ -38,7 +25,7 @@ public sealed class LegacyManifestDownloadTests
     [Fact]
     public async Task ABodyOverTheLimitFailsWithKindSize()
     {
-        var client = new HttpClient(new Handler(_ => Answer(HttpStatusCode.OK, new string('x', 65))));
+        var client = new HttpClient(new AnswerHandler(_ => AnswerHandler.Json(HttpStatusCode.OK, new string('x', 65))));
 
         var error = await Assert.ThrowsAsync<LauncherHttpException>(() =>
             ApiJsonClient.SendAsync(client, () => new HttpRequestMessage(HttpMethod.Get, "https://api.test/a"), "Prueba", 64, CancellationToken.None));
@@ -49,7 +36,7 @@ public sealed class LegacyManifestDownloadTests
     [Fact]
     public async Task AForbiddenAnswerIsReturnedAsABodyWhenAllowed()
     {
-        var client = new HttpClient(new Handler(_ => Answer(HttpStatusCode.Forbidden, "{\"ok\":true}")));
+        var client = new HttpClient(new AnswerHandler(_ => AnswerHandler.Json(HttpStatusCode.Forbidden, "{\"ok\":true}")));
 
         using var response = await ApiJsonClient.SendAsync(client, () => new HttpRequestMessage(HttpMethod.Post, "https://api.test/a"), "Prueba", 1024, CancellationToken.None, allowForbiddenJson: true);
 
@@ -60,7 +47,7 @@ public sealed class LegacyManifestDownloadTests
     [Fact]
     public async Task ARetriedGetThatKeepsFailingIsTriedThreeTimes()
     {
-        var handler = new Handler(_ => Answer(HttpStatusCode.InternalServerError, "down"));
+        var handler = new AnswerHandler(_ => AnswerHandler.Json(HttpStatusCode.InternalServerError, "down"));
 
         var error = await Assert.ThrowsAsync<LauncherHttpException>(() =>
             ApiJsonClient.SendAsync(new HttpClient(handler), () => new HttpRequestMessage(HttpMethod.Get, "https://api.test/a"), "Prueba", 1024, CancellationToken.None, retryGet: true));

@@ -140,4 +140,11 @@ namespace AssetDescriptors
             return ClientStartupState.Waiting;
         }
     }
+
+    internal enum ClientStartupState
+    {
+        Waiting,
+        Stable,
+        TimedOut
+    }
 }

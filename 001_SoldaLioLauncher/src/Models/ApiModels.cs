@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using SoldaLio.Launcher.Services;
+using SoldaLio.Watchdog;
 
 namespace SoldaLio.Launcher.Models;
 
@@ -542,4 +543,57 @@ public sealed class PatchJournal
     public string Root { get; set; } = "";
     public string State { get; set; } = "prepared";
     public List<PatchJournalEntry> Entries { get; set; } = [];
+}
+
+public sealed class PatchJournalEntry
+{
+    public string Path { get; set; } = "";
+    public bool OriginalExists { get; set; }
+    public long OriginalSize { get; set; }
+    public string OriginalHash { get; set; } = "";
+    public long NewSize { get; set; }
+    public string NewHash { get; set; } = "";
+    public bool Delete { get; set; }
+}
+
+public sealed class RequiredFile
+{
+    public string Path { get; set; } = "";
+    public long Size { get; set; }
+    public string Sha256 { get; set; } = "";
+    public string Url { get; set; } = "";
+}
+
+public sealed class PatchPackage
+{
+    public string Url { get; set; } = "";
+    public long Size { get; set; }
+    public string Sha256 { get; set; } = "";
+    public string Type { get; set; } = "zip";
+}
+
+public sealed class LauncherUpdateInfo
+{
+    public string Version { get; set; } = "";
+    public string Url { get; set; } = "";
+    public string Sha256 { get; set; } = "";
+    public long Size { get; set; }
+    public string UpdaterUrl { get; set; } = "";
+    public string UpdaterSha256 { get; set; } = "";
+    public long UpdaterSize { get; set; }
+}
+
+public sealed class NewsItem
+{
+    public string Title { get; set; } = "";
+    public string Url { get; set; } = "";
+}
+
+public sealed class SecurityCheckResponse
+{
+    public bool Ok { get; set; }
+    public bool Allowed { get; set; }
+    public string Reason { get; set; } = "";
+    public string Message { get; set; } = "";
+    public string? ExpiresAt { get; set; }
 }

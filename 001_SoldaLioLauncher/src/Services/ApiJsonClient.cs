@@ -125,6 +125,7 @@ public static class ApiJsonClient
                         throw new LauncherHttpException(phase, "unexpected");
                     // Backoff grows linearly: 300 ms after the first attempt, 600 ms after the
                     // second.
+                    waiting?.Report(TimeSpan.FromMilliseconds(300 * (attempt + 1)));
                     await Task.Delay(
                             TimeSpan.FromMilliseconds(300 * (attempt + 1)), timeout.Token)
                         .ConfigureAwait(false);
@@ -180,8 +181,11 @@ public static class ApiJsonClient
             // Cancellation or network errors on a non-final attempt are swallowed and retried
             // after this delay.
             if(attempt + 1 < attempts)
+            {
+                waiting?.Report(TimeSpan.FromMilliseconds(300 * (attempt + 1)));
                 await Task.Delay(TimeSpan.FromMilliseconds(300 * (attempt + 1)), timeout.Token)
                     .ConfigureAwait(false);
+            }
         }
 
         throw new LauncherHttpException(phase, "network");

@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.IO.Pipes;
 using System.Text.Json;
 using System.Threading.Channels;
-using System.Windows.Threading;
 
 namespace SoldaLio.Launcher.Services;
 

@@ -169,7 +169,7 @@ public sealed class LaunchService
                 }
             }
 
-            var state = tracker.Observe(stopwatch.Elapsed, candidates);
+            var state = tracker.Evaluate(stopwatch.Elapsed, candidates);
             if (state != ClientStartupState.Waiting)
             {
                 _logger.Info($"Game startup observation: {state}; elapsedMs={stopwatch.ElapsedMilliseconds}; newClients={candidates.Count}.");

@@ -77,6 +77,39 @@ public sealed class PatchTransaction(LauncherPaths paths,LauncherLogger logger)
   if(manifest.LatestVersion>0&&!hashSet.Contains("version.dat"))throw new InvalidOperationException("El ZIP no incluye su versión final.");
  }
 
+ /// <summary>
+ /// Stages what differs from the signed manifest, backs up every original, then swaps the files
+ /// in under a journal that RecoverAsync can roll back. version.dat is always written last.
+ /// </summary>
+ public async Task InstallAsync(LauncherManifest manifest,string? packagePath,Func<RequiredFile,string,CancellationToken,Task> acquireFile,IProgress<double> progress,CancellationToken cancellationToken)
+ {
+  _maintenance.RequireClosedRuntime();Cleanup();string preparation=Path.Combine(_paths.PatchDirectory,"prepare-v1-"+Guid.NewGuid().ToString("N"));EnsureNoReparsePoints(preparation);Directory.CreateDirectory(preparation);PatchJournal? journal=null;
+  try
+  {
+   // Paths that ValidateRelative refuses, such as Play.exe, are left to the self-update.
+   var required=new Dictionary<string,RequiredFile>(StringComparer.OrdinalIgnoreCase);foreach(var f in manifest.RequiredFiles){try{required[ValidateRelative(f.Path)]=f;}catch(InvalidOperationException){}}
+   var entries=new Dictionary<string,PatchJournalEntry>(StringComparer.OrdinalIgnoreCase);if(packagePath is not null)await PrepareAsync(manifest,packagePath,preparation,entries,required,progress,cancellationToken).ConfigureAwait(false);
+   // What the package did not stage and fails its check on disk is fetched one file at a time (35 to 70 percent).
+   int done=0;foreach(var(rel,file)in required){cancellationToken.ThrowIfCancellationRequested();if(!entries.ContainsKey(rel)&&!await VerifyAsync(ResolveGamePath(rel),file.Size,file.Sha256,cancellationToken).ConfigureAwait(false)){Activity?.Report("Reparando "+rel+"...");string newPath=NewPath(preparation,rel);Directory.CreateDirectory(Path.GetDirectoryName(newPath)!);await acquireFile(file,newPath,cancellationToken).ConfigureAwait(false);if(!await VerifyAsync(newPath,file.Size,file.Sha256,cancellationToken).ConfigureAwait(false))throw new InvalidOperationException("El archivo descargado no coincide con el manifest: "+rel+".");entries.Add(rel,new(){Path=rel,NewSize=new FileInfo(newPath).Length,NewHash=file.Sha256});}progress?.Report(35+(++done)*35.0/required.Count);}
+   foreach(string d in manifest.DeletedFiles){string rel=ValidateRelative(d);if(!entries.ContainsKey(rel)&&File.Exists(ResolveGamePath(rel)))entries.Add(rel,new(){Path=rel,Delete=true});}
+   if(entries.Count==0){MarkForCleanup(preparation);progress?.Report(100);return;}
+   // OrderBy is stable and puts false first, so version.dat moves to the end and the backups keep their indexes.
+   var ordered=entries.Values.OrderBy(e=>e.Path.Equals("version.dat",StringComparison.OrdinalIgnoreCase)).ToList();
+   for(int i=0;i<ordered.Count;i++){var e=ordered[i];string target=ResolveGamePath(e.Path);if(Directory.Exists(target))throw new IOException("Una carpeta ocupa el lugar de "+e.Path+".");e.OriginalExists=File.Exists(target);if(!e.OriginalExists)continue;string old=OldPath(preparation,i);Directory.CreateDirectory(Path.GetDirectoryName(old)!);e.OriginalSize=new FileInfo(target).Length;e.OriginalHash=await IntegrityService.ComputeSha256Async(target,cancellationToken).ConfigureAwait(false);await CopyAsync(target,old,cancellationToken).ConfigureAwait(false);if(!await VerifyAsync(old,e.OriginalSize,e.OriginalHash,cancellationToken).ConfigureAwait(false))throw new IOException("Falló la copia de respaldo de "+e.Path+".");}
+   var prepared=new PatchJournal{Root=_paths.GameRoot,State="prepared",Entries=ordered};Write(preparation,prepared);EnsureNoReparsePoints(Active);Directory.Move(preparation,Active);journal=prepared;
+   journal.State="applying";Write(Active,journal);Activity?.Report("Instalando los archivos del parche...");
+   for(int i=0;i<ordered.Count;i++){cancellationToken.ThrowIfCancellationRequested();_maintenance.RequireClosedRuntime();var e=ordered[i];string target=ResolveGamePath(e.Path);try{if(e.Delete)File.Delete(target);else{Directory.CreateDirectory(Path.GetDirectoryName(target)!);File.Move(NewPath(Active,e.Path),target,true);}}catch(Exception ex)when(ex is IOException or UnauthorizedAccessException){throw new PatchFileException(e.Path,ex);}progress?.Report(70+(i+1)*30.0/ordered.Count);}
+   journal.State="committed";Write(Active,journal);_logger.Info($"Patch installed: {ordered.Count} file(s) changed.");MoveIntoPlace();
+  }
+  catch when(journal is{State:not"committed"})
+  {
+   // Once the folder is the transaction, a failure puts the original bytes back at once; if that fails too, RecoverAsync finds the journal at the next start.
+   try{await RollbackAsync(journal!).ConfigureAwait(false);MoveIntoPlace();}catch(Exception rollback){_logger.Error("Patch rollback failed; the transaction is kept for recovery: "+rollback.Message);}
+   throw;
+  }
+  finally{if(journal is null&&Directory.Exists(preparation))try{MarkForCleanup(preparation);}catch(Exception ex)when(ex is IOException or UnauthorizedAccessException or InvalidOperationException){}}
+ }
+
  private static bool Sha(string? h)=>h is{Length:64}&&h.All(Uri.IsHexDigit);
  private static string ValidateRelative(string path)
  {

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using SoldaLio.Launcher.Models;
+using BlacklistedProcess = SoldaLio.Watchdog.BlacklistedProcess;
 
 namespace SoldaLio.Launcher.Services;
 

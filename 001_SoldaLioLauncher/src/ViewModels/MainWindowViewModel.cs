@@ -479,7 +479,7 @@ public sealed class MainWindowViewModel : ObservableObject
 
             var result = await _patchService.UpdateOrRepairAsync(
                 manifest,
-                forceFull: true,
+                forcePackage: true,
                 new Progress<double>(ShowOperationProgress),
                 CancellationToken.None);
             RefreshLocalVersionLabels();
@@ -771,7 +771,7 @@ public sealed class MainWindowViewModel : ObservableObject
 
             var result = await _patchService.UpdateOrRepairAsync(
                 manifest,
-                forceFull: localVersion < manifest.LatestVersion,
+                forcePackage: localVersion < manifest.LatestVersion,
                 new Progress<double>(ShowOperationProgress),
                 CancellationToken.None);
             RefreshLocalVersionLabels();

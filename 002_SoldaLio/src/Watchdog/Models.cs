@@ -13,7 +13,7 @@ internal sealed class ProcessRulesResponse
 /// Default values apply to fields missing from the server JSON, so a remote rule with only Name set
 /// is an enabled, exact-match block rule.
 /// </summary>
-internal sealed class BlacklistedProcess
+public sealed class BlacklistedProcess
 {
     public string Name { get; set; } = "";
     public string DisplayName { get; set; } = "";
@@ -34,7 +34,7 @@ internal sealed class BlacklistedProcess
     public bool Enabled { get; set; } = true;
 }
 
-internal sealed class DetectedProcess
+public sealed class DetectedProcess
 {
     public string ProcessName { get; init; } = "";
     public int ProcessId { get; init; }

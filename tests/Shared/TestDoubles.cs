@@ -1,0 +1,46 @@
+using System.Net;
+using System.Text;
+
+namespace SoldaLio.Tests;
+
+/// <summary>Answers every request with what the test's function gives, counting the calls.</summary>
+public sealed class AnswerHandler(Func<HttpRequestMessage, int, HttpResponseMessage> answer) : HttpMessageHandler
+{
+    public int Calls;
+    public readonly List<HttpRequestMessage> Requests = new();
+
+    public AnswerHandler(Func<int, HttpResponseMessage> answer) : this((_, call) => answer(call)) { }
+
+    public static HttpResponseMessage Json(HttpStatusCode status, string body) =>
+        new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+
+    public HttpClient Client() => new(this);
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        Requests.Add(request);
+        return Task.FromResult(answer(request, ++Calls));
+    }
+}
+
+/// <summary>Collects reports on the caller's thread, unlike Progress&lt;T&gt;.</summary>
+public sealed class Recorder<T>(Action<T>? onReport = null) : IProgress<T>
+{
+    public readonly List<T> Values = new();
+
+    public void Report(T value)
+    {
+        Values.Add(value);
+        onReport?.Invoke(value);
+    }
+}
+
+/// <summary>
+/// Envelopes in the signed format whose signature can never verify: no key is made for the real
+/// one, so tests reach the signature check and stop there.
+/// </summary>
+public static class Envelopes
+{
+    public static string Unverifiable(string payloadJson) =>
+        $$"""{"algorithm":"Ed25519","payloadBase64":"{{Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson))}}","signature":"{{Convert.ToBase64String(new byte[64])}}"}""";
+}
