@@ -8,6 +8,7 @@ public sealed class AnswerHandler(Func<HttpRequestMessage, int, HttpResponseMess
 {
     public int Calls;
     public readonly List<HttpRequestMessage> Requests = new();
+    public readonly List<string> Bodies = new();
 
     public AnswerHandler(Func<int, HttpResponseMessage> answer) : this((_, call) => answer(call)) { }
 
@@ -19,6 +20,7 @@ public sealed class AnswerHandler(Func<HttpRequestMessage, int, HttpResponseMess
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         Requests.Add(request);
+        Bodies.Add(request.Content?.ReadAsStringAsync(cancellationToken).Result ?? "");
         return Task.FromResult(answer(request, ++Calls));
     }
 }
