@@ -152,4 +152,36 @@ public sealed class ApiServiceTests : GameRoot
         Assert.False(allowed.IsSuccess);
         Assert.True(allowed.Read<LauncherStatusResponse>().Ok);
     }
+
+    [Fact]
+    public async Task ApiJsonClientRetriesAnUnreachableServerIntoTheNetworkErrorButLetsTheCallerCancel()
+    {
+        static Func<HttpRequestMessage> Get() => () => new HttpRequestMessage(HttpMethod.Get, Api + "/manifest.php");
+        var refused = new AnswerHandler(_ => throw new HttpRequestException("Connection refused"));
+        var stalling = new Stalling();
+        var waits = new Recorder<TimeSpan>();
+
+        var unreachable = await Assert.ThrowsAsync<LauncherHttpException>(() => ApiJsonClient.SendAsync(refused.Client(), Get(), "Manifest", 64, CancellationToken.None, retryGet: true, waiting: waits));
+        var timedOut = await Assert.ThrowsAsync<LauncherHttpException>(() => ApiJsonClient.SendWithTimeoutsAsync(new HttpClient(stalling), Get(), "Manifest", 64, CancellationToken.None, true, null, false, TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(30)));
+        var stalledCalls = stalling.Calls;
+        using var caller = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ApiJsonClient.SendWithTimeoutsAsync(new HttpClient(stalling), Get(), "Manifest", 64, caller.Token, false, null, false, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)));
+
+        Assert.Equal(("network", 3), (unreachable.Kind, refused.Calls));
+        Assert.Equal([TimeSpan.FromMilliseconds(300), TimeSpan.FromMilliseconds(600)], waits.Values);
+        Assert.Equal(("network", 3), (timedOut.Kind, stalledCalls));
+    }
+
+    /// <summary>Never answers: waits until the request is cancelled.</summary>
+    private sealed class Stalling : HttpMessageHandler
+    {
+        public int Calls;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Calls++;
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+            throw new InvalidOperationException();
+        }
+    }
 }

@@ -34,6 +34,7 @@ public sealed class ServiceTests : GameRoot
     [Fact]
     public void AProcessNamedLikeABuiltInRuleIsDetectedUnlessTheScanIsOff()
     {
+        using var scans = ProcessScans.Exclusive();
         var folder = Directory.CreateTempSubdirectory("soldalio-scan-").FullName;
         var copy = Path.Combine(folder, "tinytask");
         File.Copy("/bin/sleep", copy);
@@ -84,6 +85,6 @@ public sealed class ServiceTests : GameRoot
         await new ReportService(handler.Client(), Logger).SendAsync(new LauncherReport { Event = "launch_failure" }, CancellationToken.None);
 
         Assert.Equal("https://game-launcher.example/api/launcher/report.php", handler.Requests[0].RequestUri!.ToString());
-        Assert.Contains("Launcher report launch_failure could not be sent: server down", Logger.Text);
+        Assert.Contains("Launcher report launch_failure could not be sent: Reporte: no se pudo conectar con el servidor.", Logger.Text);
     }
 }

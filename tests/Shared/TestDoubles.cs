@@ -46,3 +46,25 @@ public static class Envelopes
     public static string Unverifiable(string payloadJson) =>
         $$"""{"algorithm":"Ed25519","payloadBase64":"{{Convert.ToBase64String(Encoding.UTF8.GetBytes(payloadJson))}}","signature":"{{Convert.ToBase64String(new byte[64])}}"}""";
 }
+
+/// <summary>
+/// Test assemblies run side by side, and a process scan sees every process on the machine: a test
+/// that starts a process some scan would match holds this lock for as long as it runs.
+/// </summary>
+public static class ProcessScans
+{
+    public static FileStream Exclusive()
+    {
+        while (true)
+        {
+            try
+            {
+                return new FileStream(Path.Combine(Path.GetTempPath(), "soldalio-tests-scan.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException)
+            {
+                Thread.Sleep(50);
+            }
+        }
+    }
+}

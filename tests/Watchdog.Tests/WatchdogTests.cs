@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Time.Testing;
@@ -54,6 +55,49 @@ public sealed class WatchdogTests : IDisposable
         var issues = Program.CheckIntegrity(_root, manifest);
 
         Assert.Equal(["ini/changed.dat:hash", "missing.dat:missing"], issues.Select(issue => $"{issue.Path}:{issue.Status}"));
+    }
+
+    [Fact]
+    public async Task WatchStopsTheGameOnABlockedProcessAndFinishesOnceNoClientRuns()
+    {
+        using var scans = ProcessScans.Exclusive();
+        var handler = new AnswerHandler(_ => AnswerHandler.Json(HttpStatusCode.OK, """{"ok":true}"""));
+        var rules = new[] { new BlacklistedProcess { Name = "blockedtool", DisplayName = "Blocked tool" } };
+        var started = new List<Process>();
+        try
+        {
+            var client = Start("Conquer", started);
+            var tool = Start("blockedtool", started);
+
+            var stopped = await Program.WatchAsync(handler.Client(), _root, new WatchdogLogger(_root), rules, "session-1");
+            var clientEnded = client.WaitForExit(10000);
+            tool.Kill();
+            tool.WaitForExit();
+            var finished = await Program.WatchAsync(handler.Client(), _root, new WatchdogLogger(_root), rules, "session-1");
+
+            Assert.Equal((2, true, 0), (stopped, clientEnded, finished));
+            var report = Assert.Single(handler.Bodies.Where((_, index) => handler.Requests[index].RequestUri!.AbsolutePath.EndsWith("/report.php")));
+            Assert.Contains("\"blocked_process_watchdog\"", report);
+            Assert.Contains("Blocked tool (process=blockedtool", report);
+        }
+        finally
+        {
+            foreach (var process in started.Where(process => !process.HasExited))
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            started.ForEach(process => process.Dispose());
+        }
+    }
+
+    private Process Start(string name, List<Process> started)
+    {
+        var copy = Path.Combine(_root, name);
+        File.Copy("/bin/sleep", copy);
+        File.SetUnixFileMode(copy, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        started.Add(Process.Start(copy, "30"));
+        return started[^1];
     }
 
     private static async Task AdvanceAsync(FakeTimeProvider clock, int seconds)
