@@ -15,6 +15,8 @@ public sealed class ApiServiceTests : GameRoot
     private static AnswerHandler Answers(params (HttpStatusCode Status, string Body)[] answers) =>
         new(call => AnswerHandler.Json(answers[Math.Min(call, answers.Length) - 1].Status, answers[Math.Min(call, answers.Length) - 1].Body));
 
+    private static Func<HttpRequestMessage> Get() => () => new HttpRequestMessage(HttpMethod.Get, Api + "/x.php");
+
     [Fact]
     public async Task StatusGivesTheCountsOfAnOkAnswerAndNullOtherwise()
     {
@@ -134,7 +136,6 @@ public sealed class ApiServiceTests : GameRoot
     [Fact]
     public async Task ApiJsonClientRefusesOversizedInvalidAndEmptyBodiesAndPassesAllowedForbidden()
     {
-        static Func<HttpRequestMessage> Get() => () => new HttpRequestMessage(HttpMethod.Get, Api + "/x.php");
         var oversized = Answers((HttpStatusCode.OK, new string('x', 100))).Client();
         var invalid = Answers((HttpStatusCode.OK, "not json")).Client();
         var empty = Answers((HttpStatusCode.OK, "")).Client();
@@ -156,7 +157,6 @@ public sealed class ApiServiceTests : GameRoot
     [Fact]
     public async Task ApiJsonClientRetriesAnUnreachableServerIntoTheNetworkErrorButLetsTheCallerCancel()
     {
-        static Func<HttpRequestMessage> Get() => () => new HttpRequestMessage(HttpMethod.Get, Api + "/manifest.php");
         var refused = new AnswerHandler(_ => throw new HttpRequestException("Connection refused"));
         var stalling = new Stalling();
         var waits = new Recorder<TimeSpan>();

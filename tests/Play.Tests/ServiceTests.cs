@@ -36,10 +36,7 @@ public sealed class ServiceTests : GameRoot
     {
         using var scans = ProcessScans.Exclusive();
         var folder = Directory.CreateTempSubdirectory("soldalio-scan-").FullName;
-        var copy = Path.Combine(folder, "tinytask");
-        File.Copy("/bin/sleep", copy);
-        File.SetUnixFileMode(copy, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-        using var tool = Process.Start(copy, "30");
+        using var tool = ProcessScans.StartNamed(folder, "tinytask");
         try
         {
             var service = new ProcessScanService(Logger);

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Text;
 
@@ -66,5 +67,14 @@ public static class ProcessScans
                 Thread.Sleep(50);
             }
         }
+    }
+
+    /// <summary>Starts a copy of /bin/sleep named name in folder, running for 30 s.</summary>
+    public static Process StartNamed(string folder, string name)
+    {
+        var copy = Path.Combine(folder, name);
+        File.Copy("/bin/sleep", copy);
+        File.SetUnixFileMode(copy, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        return Process.Start(copy, "30");
     }
 }

@@ -66,8 +66,10 @@ public sealed class WatchdogTests : IDisposable
         var started = new List<Process>();
         try
         {
-            var client = Start("Conquer", started);
-            var tool = Start("blockedtool", started);
+            var client = ProcessScans.StartNamed(_root, "Conquer");
+            started.Add(client);
+            var tool = ProcessScans.StartNamed(_root, "blockedtool");
+            started.Add(tool);
 
             var stopped = await Program.WatchAsync(handler.Client(), _root, new WatchdogLogger(_root), rules, "session-1");
             var clientEnded = client.WaitForExit(10000);
@@ -89,15 +91,6 @@ public sealed class WatchdogTests : IDisposable
             }
             started.ForEach(process => process.Dispose());
         }
-    }
-
-    private Process Start(string name, List<Process> started)
-    {
-        var copy = Path.Combine(_root, name);
-        File.Copy("/bin/sleep", copy);
-        File.SetUnixFileMode(copy, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-        started.Add(Process.Start(copy, "30"));
-        return started[^1];
     }
 
     private static async Task AdvanceAsync(FakeTimeProvider clock, int seconds)
