@@ -16,6 +16,7 @@ public sealed class LauncherHttpException(
 {
     public string Kind { get; } = kind;
     public int? StatusCode { get; } = statusCode;
+    public TimeSpan? WaitTime { get; } = waitTime;
 }
 
 /// <summary>

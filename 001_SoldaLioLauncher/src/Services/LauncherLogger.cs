@@ -66,7 +66,8 @@ public sealed class LauncherLogger
             return Text;
         }
 
-        return File.ReadAllText(CurrentLogPath, Encoding.UTF8);
+        // Read under the writer's lock, so the file is never opened while a line is appended.
+        lock (_lock) return File.ReadAllText(CurrentLogPath, Encoding.UTF8);
     }
 
     public string ReadDisplayLog()

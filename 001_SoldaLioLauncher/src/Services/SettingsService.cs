@@ -58,6 +58,9 @@ public sealed class SettingsService
         }
         catch
         {
+            // The encrypted token does not depend on the settings file, so it is kept and a later
+            // save does not delete it.
+            fallback.AccountAuthToken = ReadProtectedAccountToken();
             return OverlayGameConfig(fallback);
         }
     }
@@ -185,12 +188,11 @@ public sealed class SettingsService
     {
         var settings = new LauncherSettings();
         var path = ExistingConfigPaths().FirstOrDefault(File.Exists);
-        if (path is null)
-            return settings;
 
         try
         {
-            foreach (var line in File.ReadAllLines(path))
+            // Without Config.cfg only its keys are skipped; the probes below still run.
+            foreach (var line in path is null ? [] : File.ReadAllLines(path))
             {
                 var trimmed = line.Trim();
                 var equals = trimmed.IndexOf('=');

@@ -540,9 +540,11 @@ public sealed class MainWindowViewModel : ObservableObject
 
                 if (string.Equals(status.Status, "expired", StringComparison.OrdinalIgnoreCase))
                 {
+                    // Only this pending request ended, so an account that is still linked stays.
                     // LogoutWeb also sets a generic status message, so the specific message must
                     // be set after it.
-                    LogoutWeb();
+                    if (string.IsNullOrWhiteSpace(GetValidAccountAuthToken()))
+                        LogoutWeb();
                     StatusMessage = "La autorizacion expiro.";
                     ProgressLabel = "Expirado";
                     return;
@@ -550,7 +552,8 @@ public sealed class MainWindowViewModel : ObservableObject
 
                 if (string.Equals(status.Status, "revoked", StringComparison.OrdinalIgnoreCase))
                 {
-                    LogoutWeb();
+                    if (string.IsNullOrWhiteSpace(GetValidAccountAuthToken()))
+                        LogoutWeb();
                     StatusMessage = "La autorizacion fue revocada.";
                     ProgressLabel = "Revocado";
                     return;
