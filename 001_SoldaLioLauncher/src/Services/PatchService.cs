@@ -32,7 +32,7 @@ public sealed class PatchService(HttpClient httpClient, LauncherPaths paths, Int
         await transaction.RecoverAsync(cancellationToken);
         string? patchArchive = null;
         Activity?.Report("Verificando los archivos del juego...");
-        var integrity = await _integrityService.CheckAsync(manifest, new Progress<double>(activityProgress.ReportDownloadProgress), cancellationToken);
+        var integrity = await _integrityService.CheckAsync(manifest, new Progress<double>(activityProgress.ReportVerifyProgress), cancellationToken);
         // While the game is running, this only reports state. It throws through
         // RequireClosedRuntime when work would be needed, and returns the check result unchanged
         // when the client is already clean.
@@ -61,7 +61,7 @@ public sealed class PatchService(HttpClient httpClient, LauncherPaths paths, Int
         if ((forcePackage || !integrity.IsClean) && manifest.Package is not null && !string.IsNullOrWhiteSpace(manifest.Package.Url))
         {
             Activity?.Report("Descargando el parche del juego...");
-            patchArchive = await AcquirePatchAsync(manifest, new Progress<double>(activityProgress.ReportVerifyProgress), cancellationToken);
+            patchArchive = await AcquirePatchAsync(manifest, new Progress<double>(activityProgress.ReportDownloadProgress), cancellationToken);
         }
         // Deletions listed in the manifest still need an install pass even when every required
         // file verifies.
@@ -362,12 +362,12 @@ public sealed class PatchService(HttpClient httpClient, LauncherPaths paths, Int
             this.progress = progress;
         }
 
-        public void ReportDownloadProgress(double value)
+        public void ReportVerifyProgress(double value)
         {
             progress?.Report(value * 0.15);
         }
 
-        public void ReportVerifyProgress(double value)
+        public void ReportDownloadProgress(double value)
         {
             progress?.Report(15 + value * 0.45);
         }
