@@ -21,9 +21,8 @@ internal static class HudPatcher
     internal static bool FileMatchesHash(string path, string expectedHash)
     {
         // ToHexString gives uppercase, so expected hashes must be uppercase to compare equal.
-        string h = Convert.ToHexString(
-            SHA256.HashData(File.ReadAllBytes(path)));
-        return h == expectedHash;
+        return Convert.ToHexString(
+            SHA256.HashData(File.ReadAllBytes(path))) == expectedHash;
     }
 
     internal static Patch[] BuildPatches(
@@ -50,7 +49,7 @@ internal static class HudPatcher
         int textY = bottom + 15;
 
         // 13 bytes, matching the 13 expected bytes at its address.
-        byte[] loadReplacement = EncodeOpcode((byte)0xBE, textY)
+        byte[] loadReplacement = EncodeOpcode(0xBE, textY)
             .Concat(new byte[] { 0x8B, 0x07 })
             .Concat(Enumerable.Repeat((byte)0x90, 6))
             .ToArray();
@@ -73,8 +72,8 @@ internal static class HudPatcher
             // Built to 25 bytes, the same length as expected: 6 fixed bytes, two 5-byte encodings,
             // 4 fixed bytes, then the last 5 expected bytes copied unchanged.
             byte[] replacement = new byte[] { 0x6A, 0x01, 0x6A, 0x20, 0x6A, 0x0F }
-                .Concat(EncodeOpcode((byte)0x68, helpY))
-                .Concat(EncodeOpcode((byte)0x68, helpX))
+                .Concat(EncodeOpcode(0x68, helpY))
+                .Concat(EncodeOpcode(0x68, helpX))
                 .Concat(new byte[] { 0x8B, 0xCE, 0x90, 0x90 })
                 .Concat(expected.AsSpan(20, 5).ToArray())
                 .ToArray();
@@ -128,8 +127,8 @@ internal static class HudPatcher
     {
         return new Patch(
             rva,
-            EncodeOpcode((byte)0x68, expectedValue),
-            EncodeOpcode((byte)0x68, replacementValue));
+            EncodeOpcode(0x68, expectedValue),
+            EncodeOpcode(0x68, replacementValue));
     }
 
     internal sealed record Patch(int Rva, byte[] Expected, byte[] Replacement);
