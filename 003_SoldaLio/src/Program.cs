@@ -52,7 +52,7 @@ class Program
                 var startInfo=new ProcessStartInfo(target){WorkingDirectory=root,UseShellExecute=false};
                 // The nonce lets the new Play prove, through HasReady, that it was started by this
                 // transaction.
-                startInfo.Environment["SOLDALIO_SELF_UPDATE_NONCE"]=record.Nonce;
+                startInfo.Environment[SelfUpdateTransaction.NonceEnvironment]=record.Nonce;
                 using var child=Process.Start(startInfo) ?? throw new IOException("Windows no pudo iniciar el nuevo Play.");
                 var deadline=Stopwatch.StartNew();
                 bool confirmed=false;
