@@ -34,9 +34,7 @@ public sealed class SecurityService
             "Control de acceso",
             32 * 1024,
             cancellationToken,
-            false,
-            null,
-            true);
+            allowForbiddenJson: true);
         var result = response.Read<SecurityCheckResponse>();
 
         // A non-success status whose body still reports ok with allowed false is a real block
@@ -73,10 +71,7 @@ public sealed class SecurityService
                 () => new HttpRequestMessage(HttpMethod.Get, _apiBaseUrl + "/process-rules.php"),
                 "Reglas de seguridad",
                 256 * 1024,
-                cancellationToken,
-                false,
-                null,
-                false);
+                cancellationToken);
             var root = response.Read<ProcessRulesResponse>();
             if (!root.Ok)
             {

@@ -45,10 +45,7 @@ public sealed class SessionService
             },
             "Sesión del juego",
             16384,
-            cancellationToken,
-            false,
-            null,
-            false).ConfigureAwait(false);
+            cancellationToken).ConfigureAwait(false);
 
         SessionResponse? result = null;
         try
@@ -56,7 +53,7 @@ public sealed class SessionService
             result = response.Read<SessionResponse>();
             // Every failure is treated alike: an HTTP error, Ok false, a blank token or a
             // non-positive lifetime. A session with ExpiresIn of zero is never returned.
-            if (!response.IsSuccess || !result!.Ok || string.IsNullOrWhiteSpace(result.Token) || result.ExpiresIn <= 0)
+            if (!response.IsSuccess || !result.Ok || string.IsNullOrWhiteSpace(result.Token) || result.ExpiresIn <= 0)
             {
                 throw new InvalidOperationException("No se pudo autorizar la sesion del launcher.");
             }
