@@ -611,7 +611,7 @@ public sealed class SettingsService
             var candidateDir = Path.Combine(countDir, $"Count-{i}");
             // The check is made against Count-1 through Count-9 only, so a style folder with
             // another name always reads back as "Original".
-            if (CountFilesMatch(originalFirst, Path.Combine(candidateDir, "countb0.dds")))
+            if (FilesMatch(originalFirst, Path.Combine(candidateDir, "countb0.dds")))
                 return $"Count-{i}";
         }
 
@@ -626,7 +626,7 @@ public sealed class SettingsService
         // these ranges reads back as the original.
         for (var i = 1; i <= 10; i++)
         {
-            if (CountFilesMatch(original, Path.Combine(cursorDir, $"Normal{i}.ani")))
+            if (FilesMatch(original, Path.Combine(cursorDir, $"Normal{i}.ani")))
                 return $"Cursor-{i}";
         }
 
@@ -639,7 +639,7 @@ public sealed class SettingsService
         var original = Path.Combine(cursorDir, "pk.ani");
         for (var i = 1; i <= 10; i++)
         {
-            if (CountFilesMatch(original, Path.Combine(cursorDir, $"PK{i}.ani")))
+            if (FilesMatch(original, Path.Combine(cursorDir, $"PK{i}.ani")))
                 return $"Cursor-{i}";
         }
 
@@ -652,12 +652,12 @@ public sealed class SettingsService
         var target = Path.Combine(shadowDir, "simpleShadow.dds");
         // The original file is checked first, so when it equals a numbered preset the result is
         // Shadow-0.
-        if (CountFilesMatch(target, Path.Combine(shadowDir, "orignalShadow.dds")))
+        if (FilesMatch(target, Path.Combine(shadowDir, "orignalShadow.dds")))
             return "Shadow-0";
 
         for (var i = 1; i <= 37; i++)
         {
-            if (CountFilesMatch(target, Path.Combine(shadowDir, $"Shadow-{i}.dds")))
+            if (FilesMatch(target, Path.Combine(shadowDir, $"Shadow-{i}.dds")))
                 return $"Shadow-{i}";
         }
 
@@ -694,7 +694,7 @@ public sealed class SettingsService
         File.Copy(source, target, overwrite: true);
     }
 
-    private static bool CountFilesMatch(string first, string second)
+    private static bool FilesMatch(string first, string second)
     {
         if (!File.Exists(first) || !File.Exists(second))
             return false;
