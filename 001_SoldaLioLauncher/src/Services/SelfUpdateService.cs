@@ -43,14 +43,14 @@ public sealed class SelfUpdateService
         using var maintenanceScope = maintenance.Acquire();
         // The running process is hashed and later passed to the updater as --target; Play.exe
         // under the game root is used when the process path is missing or gone.
-        var updaterSource = Environment.ProcessPath;
-        if (string.IsNullOrWhiteSpace(updaterSource) || !File.Exists(updaterSource))
+        var currentLauncherPath = Environment.ProcessPath;
+        if (string.IsNullOrWhiteSpace(currentLauncherPath) || !File.Exists(currentLauncherPath))
         {
-            updaterSource = _paths.ResolveGamePath("Play.exe");
+            currentLauncherPath = _paths.ResolveGamePath("Play.exe");
         }
 
         Activity?.Report("Comprobando la versión del launcher instalado...");
-        var currentLauncherHash = await IntegrityService.ComputeSha256Async(updaterSource, cancellationToken).ConfigureAwait(false);
+        var currentLauncherHash = await IntegrityService.ComputeSha256Async(currentLauncherPath, cancellationToken).ConfigureAwait(false);
         // A hash match means the launcher is already current, so leftover staging files are
         // removed, but only while no game runtime is active.
         if (string.Equals(currentLauncherHash, info.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -121,9 +121,9 @@ public sealed class SelfUpdateService
             transactionManifestPath,
             manifest.VerifiedEnvelopeJson,
             cancellationToken).ConfigureAwait(false);
-        // Returning true means the updater was started; it is given this process id, presumably so
-        // it can wait for the launcher to exit before the swap.
-        StartUpdater(targetUpdaterPath, updaterSource, stagedLauncherPath);
+        // Returning true means the updater was started; it is given this process id so it can
+        // wait for the launcher to exit before the swap.
+        StartUpdater(targetUpdaterPath, currentLauncherPath, stagedLauncherPath);
         return true;
     }
 
