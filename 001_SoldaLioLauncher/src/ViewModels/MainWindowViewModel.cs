@@ -742,11 +742,11 @@ public sealed class MainWindowViewModel : ObservableObject
             await LoadRemoteProcessRulesAsync(manifest);
 
             ProgressLabel = "Scanning processes...";
-            var topResult = _processScanService.Scan(manifest.Security);
-            if (!topResult.IsClean)
+            var scanResult = _processScanService.Scan(manifest.Security);
+            if (!scanResult.IsClean)
             {
-                var processText = ProcessScanService.BuildDetectionText(topResult);
-                var userMessage = ProcessScanService.BuildUserMessage(topResult);
+                var processText = ProcessScanService.BuildDetectionText(scanResult);
+                var userMessage = ProcessScanService.BuildUserMessage(scanResult);
                 await ReportAsync("blocked_process_blacklist", "warning", processText);
                 StatusMessage = "Launch blocked by process blacklist: " + processText;
                 ProgressLabel = "Blocked";
