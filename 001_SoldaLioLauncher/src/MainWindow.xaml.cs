@@ -41,7 +41,7 @@ public partial class MainWindow : Window
             Timeout = TimeSpan.FromSeconds(90)
         };
         var integrity = new IntegrityService(paths, logger);
-        var view = new MainWindowViewModel(
+        DataContext = new MainWindowViewModel(
             new ManifestService(http),
             new PatchService(http, paths, integrity, logger),
             integrity,
@@ -57,7 +57,6 @@ public partial class MainWindow : Window
             new SelfUpdateService(http, paths, logger),
             new LaunchService(paths, logger),
             logger);
-        DataContext = view;
         Closing += (_, args) =>
         {
             // Closing is cancelled while the view model reports it cannot close.
